@@ -19,7 +19,7 @@ namespace NationalInstruments.Skyline.RawMessageLogger
         public static void Main(string[] args)
         {
             // SystemControl is initialized before the logger is built and shut down only after Run
-            // returns, that is, after "quit".
+            // returns, that is, after "quit" or the end of input.
             SystemControl.Initialize();
             var logger = new RawMessageLogger(args);
             logger.Run();
@@ -105,10 +105,10 @@ namespace NationalInstruments.Skyline.RawMessageLogger
                     Console.WriteLine("Type 'quit' to exit, 'help' for other commands...");
                     var input = Console.ReadLine();
                     // ReadLine returns null when standard input is closed or redirected to its
-                    // end. The loop then keeps going rather than exiting, so only "quit" stops it.
+                    // end. The loop then exits as it does on "quit".
                     if (input is null)
                     {
-                        continue;
+                        break;
                     }
                     
                     if (input.Equals("quit", StringComparison.OrdinalIgnoreCase))
@@ -159,7 +159,7 @@ namespace NationalInstruments.Skyline.RawMessageLogger
                         }
                         else
                         {
-                            Console.WriteLine("Clearing explicitexcludes, previously: " + string.Join(" | ", _excludedMessages));
+                            Console.WriteLine("Clearing explicit excludes, previously: " + string.Join(" | ", _excludedMessages));
                             _excludedMessages.Clear();
                         }
 

@@ -1,5 +1,6 @@
 namespace NationalInstruments.Skyline.RawMessageLogger.Tests
 {
+    using System.Text.RegularExpressions;
     using Xunit;
 
     public class RawMessageLoggerTests
@@ -16,6 +17,17 @@ namespace NationalInstruments.Skyline.RawMessageLogger.Tests
                 Assert.Contains("  'Orders.Shipped'\nBody Length: 19\n{\n  \"id\": 1,\n", output);
                 logger.Input.WriteLine("quit");
                 Assert.Equal(0, logger.WaitForExit());
+            }
+        }
+
+        [Fact]
+        public void ExitsWhenInputEnds()
+        {
+            using (var logger = new LoggerProcess())
+            {
+                logger.Input.Close();
+                Assert.Equal(0, logger.WaitForExit());
+                Assert.Single(Regex.Matches(logger.Output, Regex.Escape(LoggerProcess.Prompt)));
             }
         }
     }
