@@ -3,6 +3,7 @@ namespace NationalInstruments.Skyline.RawMessageLogger
     using Newtonsoft.Json;
     using NationalInstruments.Skyline.MessageBus;
     using System;
+    using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.Diagnostics.CodeAnalysis;
     using System.Linq;
@@ -26,8 +27,9 @@ namespace NationalInstruments.Skyline.RawMessageLogger
             SystemControl.Shutdown();
         }
 
-        private readonly List<string> _excludedMessages = new List<string>();
-        private readonly List<string> _includedMessages = new List<string>();
+        // The typed commands change these lists while HandleMessage reads them on the bus's thread.
+        private readonly ConcurrentQueue<string> _excludedMessages = new ConcurrentQueue<string>();
+        private readonly ConcurrentQueue<string> _includedMessages = new ConcurrentQueue<string>();
         private bool _noHeartBeatMessages;
         private readonly HashSet<string> _ignoreProperties;
 
@@ -43,11 +45,11 @@ namespace NationalInstruments.Skyline.RawMessageLogger
             {
                 if (arg.StartsWith("--exclude=", StringComparison.Ordinal))
                 {
-                    _excludedMessages.Add(arg.Substring("--exclude=".Length));
+                    _excludedMessages.Enqueue(arg.Substring("--exclude=".Length));
                 }
                 else if (arg.StartsWith("--include=", StringComparison.Ordinal))
                 {
-                    _includedMessages.Add(arg.Substring("--include=".Length));
+                    _includedMessages.Enqueue(arg.Substring("--include=".Length));
                 }
             }
 
@@ -137,7 +139,7 @@ namespace NationalInstruments.Skyline.RawMessageLogger
                         var include = input.Substring("i=".Length).Trim();
                         if (include.Length > 0)
                         {
-                            _includedMessages.Add(include);
+                            _includedMessages.Enqueue(include);
                             Console.WriteLine("Including only message names starting with: " + string.Join(" | ", _includedMessages));
                         }
                         else
@@ -154,7 +156,7 @@ namespace NationalInstruments.Skyline.RawMessageLogger
                         var exclude = input.Substring("e=".Length).Trim();
                         if (exclude.Length > 0)
                         {
-                            _excludedMessages.Add(exclude);
+                            _excludedMessages.Enqueue(exclude);
                             Console.WriteLine("Excluding any message names starting with: " + string.Join(" | ", _excludedMessages));
                         }
                         else
@@ -250,7 +252,7 @@ namespace NationalInstruments.Skyline.RawMessageLogger
                     break;
                 }
                 // The body is decoded as UTF-8 and handed to the JSON formatter, so an
-                // octet-stream body is expected to hold JSON text.
+                // octet-stream body is expected to hold JSON text; other text is printed as is.
                 case "application/octet-stream":
                 {
                     foreach (var header in message.Header.Properties)
@@ -288,8 +290,16 @@ namespace NationalInstruments.Skyline.RawMessageLogger
         /// </summary>
         private static string FormatJson(string json)
         {
-            dynamic parsedJson = JsonConvert.DeserializeObject(json);
-            return JsonConvert.SerializeObject(parsedJson, Formatting.Indented);
+            try
+            {
+                dynamic parsedJson = JsonConvert.DeserializeObject(json);
+                return JsonConvert.SerializeObject(parsedJson, Formatting.Indented);
+            }
+            catch (JsonException)
+            {
+                // A body that is not JSON is printed as it was decoded.
+                return json;
+            }
         }
     }
 }

@@ -40,11 +40,13 @@ namespace NationalInstruments.Skyline.RawMessageLogger.Tests
                 var headers = new Dictionary<string, object> { ["Origin"] = "Ignored", ["Kept"] = "Shown" };
                 LoggerProcess.Publish("Json", "{\"a\":1}", headers: headers);
                 LoggerProcess.Publish("Octet", "{\"b\":2}", "application/octet-stream", headers);
+                LoggerProcess.Publish("Plain", "not json", "application/octet-stream");
                 LoggerProcess.Publish("Text", "hi", "text/plain", new Dictionary<string, object> { ["Timestamp"] = "Noon" });
                 LoggerProcess.Publish("Failed", "{\"c\":3}", headers: new Dictionary<string, object> { ["ErrorCode"] = "7", ["ErrorInfo"] = "Broken" });
                 var output = logger.WaitFor("'Failed'\nBody Length: 7\n");
                 Assert.Contains("'Json'\nBody Length: 7\n{\n  \"a\": 1\n}\n---", output);
                 Assert.Contains("'Octet'\nBody Length: 7\nKept: Shown\n{\n  \"b\": 2\n}\n---", output);
+                Assert.Contains("'Plain'\nBody Length: 8\nnot json\n---", output);
                 Assert.Contains("\nNoon  'Text'\nBody Length: 2\nContentType: text/plain\n---", output);
                 Assert.EndsWith("'Failed'\nBody Length: 7\nError: Broken\n", logger.WaitFor("Error: Broken\n"));
             }
